@@ -65,7 +65,7 @@ namespace plugins
 
             // The InfRps element is signed through its "id" attribute, which ConverteRps fills
             // from the RPS Id.
-            AssinadorXml.AssinaXML(certificado, "InfRps", "id", null, ref docAssinar);
+            AssinaXML(certificado, "InfRps", "id", ref docAssinar);
             s = docAssinar.OuterXml;
 
             Log.WriteLine("ENVIO assinado\r\n" + s);
@@ -175,7 +175,7 @@ namespace plugins
             docAssinar.PreserveWhitespace = true;
             docAssinar.LoadXml(s);
 
-            AssinadorXml.AssinaXML(certificado, "InfRps", "id", null, ref docAssinar);
+            AssinaXML(certificado, "InfRps", "id", ref docAssinar);
             s = docAssinar.OuterXml;
 
             Log.WriteLine("ENVIO assinado\r\n" + s);
@@ -206,7 +206,7 @@ namespace plugins
                 consulta.Item = new nfsetipos.ListaMensagemRetorno();
                 ConverteListaMensagemRetorno((nfse_publica_rtc.ListaMensagemRetorno)resp.Item, (nfsetipos.ListaMensagemRetorno)(consulta.Item));
             }
-            else if (resp.Item.GetType() == typeof(nfse_publica_rtc.tcCompNfse))
+            else if (resp.Item.GetType() == typeof(nfse_publica_rtc.GerarNfseRespostaListaNfse))
             {
                 consulta.Situacao = 4; //TEM RETORNO
                 nfse_publica_rtc.GerarNfseRespostaListaNfse compNfse = (nfse_publica_rtc.GerarNfseRespostaListaNfse)resp.Item;
@@ -365,7 +365,7 @@ namespace plugins
 
                 // The Prestador element is signed. Its id attribute carries the provider's CNPJ,
                 // set in ConverteConsultarLoteRpsEnvio.
-                AssinadorXml.AssinaXML(certificado, "Prestador", "id", null, ref docAssinar);
+                AssinaXML(certificado, "Prestador", "id", ref docAssinar);
                 s = docAssinar.OuterXml;
                 docAssinar.LoadXml(s);
 
@@ -475,7 +475,7 @@ namespace plugins
             XmlDocument docAssinar = new XmlDocument();
             docAssinar.LoadXml(s);
 
-            AssinadorXml.AssinaXML(certificado, "InfPedidoCancelamento", "id", null, ref docAssinar);
+            AssinaXML(certificado, "InfPedidoCancelamento", "id", ref docAssinar);
             s = docAssinar.OuterXml;
 
             Log.WriteLine("ENVIO assinado\r\n" + s);
@@ -545,7 +545,7 @@ namespace plugins
             docAssinar.PreserveWhitespace = true;
             docAssinar.LoadXml(s);
 
-            AssinadorXml.AssinaXML(certificado, "Prestador", "id", null, ref docAssinar);
+            AssinaXML(certificado, "Prestador", "id", ref docAssinar);
             s = docAssinar.OuterXml;
 
             Log.WriteLine("ENVIO assinado\r\n" + s);
@@ -638,7 +638,7 @@ namespace plugins
             docAssinar.PreserveWhitespace = true;
             docAssinar.LoadXml(s);
 
-            AssinadorXml.AssinaXML(certificado, "Prestador", "id", null, ref docAssinar);
+            AssinaXML(certificado, "Prestador", "id", ref docAssinar);
             s = docAssinar.OuterXml;
 
             Log.WriteLine("ENVIO assinado\r\n" + s);
@@ -742,7 +742,7 @@ namespace plugins
             docAssinar.PreserveWhitespace = true;
             docAssinar.LoadXml(s);
 
-            AssinadorXml.AssinaXML(certificado, "Prestador", "id", null, ref docAssinar);
+            AssinaXML(certificado, "Prestador", "id", ref docAssinar);
             s = docAssinar.OuterXml;
 
             Log.WriteLine("ENVIO assinado\r\n" + s);
@@ -1319,17 +1319,17 @@ namespace plugins
 
                         if (servicoG.IBSCBS.gIBSCBS.gIBSUF.gRed != null && servicoG.IBSCBS.gIBSCBS.gIBSUF.gRed.pAliqEfet != null)
                         {
-                            rpsDest.IBSCBS.valores.mun.pAliqEfetMun = servicoG.IBSCBS.gIBSCBS.gIBSUF.gRed.pAliqEfet.ToString().Replace(",", ".");
+                            rpsDest.IBSCBS.valores.uf.pAliqEfetUF = servicoG.IBSCBS.gIBSCBS.gIBSUF.gRed.pAliqEfet.ToString().Replace(",", ".");
                         }
 
                         if (servicoG.IBSCBS.gIBSCBS.gIBSUF.pIBSUF != null)
                         {
-                            rpsDest.IBSCBS.valores.mun.pIBSMun = servicoG.IBSCBS.gIBSCBS.gIBSUF.pIBSUF.ToString().Replace(",", ".");
+                            rpsDest.IBSCBS.valores.uf.pIBSUF = servicoG.IBSCBS.gIBSCBS.gIBSUF.pIBSUF.ToString().Replace(",", ".");
                         }
 
                         if (servicoG.IBSCBS.gIBSCBS.gIBSUF.gRed != null && servicoG.IBSCBS.gIBSCBS.gIBSUF.gRed.pRedAliq != null)
                         {
-                            rpsDest.IBSCBS.valores.mun.pRedAliqMun = servicoG.IBSCBS.gIBSCBS.gIBSUF.gRed.pRedAliq.ToString().Replace(",", ".");
+                            rpsDest.IBSCBS.valores.uf.pRedAliqUF = servicoG.IBSCBS.gIBSCBS.gIBSUF.gRed.pRedAliq.ToString().Replace(",", ".");
                         }
                     }
                 }
@@ -1465,7 +1465,8 @@ namespace plugins
                     {
                         dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador = new nfsetipos.tcIdentificacaoPrestador();
                         
-                        dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj = (nfsetipos.tcCpfCnpj)orig.Nfse.InfNfse.PrestadorServico.IdentificacaoPrestador.Item;
+                        dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                        dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = (string)orig.Nfse.InfNfse.PrestadorServico.IdentificacaoPrestador.Item;
                         dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal = orig.Nfse.InfNfse.PrestadorServico.IdentificacaoPrestador.InscricaoMunicipal;
                     }
 
@@ -1667,6 +1668,7 @@ namespace plugins
 
             consultarNfseRpsEnvio.Prestador = new nfse_publica_rtc.tcIdentificacaoPrestador();
             consultarNfseRpsEnvio.Prestador.id = orig.Prestador.CpfCnpj.Item;
+            consultarNfseRpsEnvio.Prestador.Item = orig.Prestador.CpfCnpj.Item;
             consultarNfseRpsEnvio.Prestador.InscricaoMunicipal = orig.Prestador.InscricaoMunicipal;
 
             return consultarNfseRpsEnvio;
