@@ -1755,6 +1755,20 @@ namespace plugins
         }
 
         /// <summary>
+        /// Finds the referenced element by its id attribute, also where the id is a CNPJ, which is
+        /// not an XML name and which SignedXml's own lookup refuses.
+        /// </summary>
+        public class SignedXmlPorId : SignedXml
+        {
+            public SignedXmlPorId(XmlElement elemento) : base(elemento) { }
+
+            public override XmlElement GetIdElement(XmlDocument document, string idValue)
+            {
+                return (XmlElement)document.SelectSingleNode("//*[@id='" + idValue + "']");
+            }
+        }
+
+        /// <summary>
         /// Signs the first element with the given local name in any namespace, referenced by its
         /// 'idRef' attribute. Enveloped plus C14N transforms are used. The Signature is inserted as
         /// the next sibling of that element, not inside it. The element must have the id attribute,
@@ -1764,7 +1778,7 @@ namespace plugins
         {
             XmlNode node = doc.GetElementsByTagName(tagAssinar, "*")[0];
 
-            SignedXml asx = new SignedXml((XmlElement)node);
+            SignedXml asx = new SignedXmlPorId((XmlElement)node);
 
             // Add the key to the SignedXml document.
             asx.SigningKey = certificado.PrivateKey;

@@ -5,7 +5,13 @@ namespace nfsetipos
     using System;
     using System.Xml.Serialization;
 
-    public enum ItemChoiceType { CNPJ, CPF }
+    public enum ItemChoiceType
+    {
+        [XmlEnum("Cnpj")]
+        CNPJ,
+        [XmlEnum("Cpf")]
+        CPF
+    }
 
     [XmlType(IncludeInSchema = false)]
     public enum ItemsChoiceType3 { NumeroLote, DataRecebimento, Protocolo, ListaMensagemRetorno }
