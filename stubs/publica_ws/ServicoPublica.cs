@@ -118,7 +118,7 @@ namespace publica_ws
             switch (operacao)
             {
                 case "RecepcionarLoteRps":
-                    return Escreve(erro != null ? new EnviarLoteRpsResposta { Items = new object[] { erro }, ItemsElementName = new[] { ItemsChoiceType3.ListaMensagemRetorno } } : RecepcionarLoteRps(Le<EnviarLoteRpsEnvio>(mensagem).LoteRps));
+                    return Escreve(erro != null ? LoteRecusado(erro) : RecepcionarLoteRps(Le<EnviarLoteRpsEnvio>(mensagem).LoteRps));
                 case "GerarNfse":
                     return Escreve(new GerarNfseResposta { Item = erro ?? GerarNfse(Le<GerarNfseEnvio>(mensagem).Rps.InfRps) });
                 case "ConsultarSituacaoLoteRps":
@@ -137,9 +137,9 @@ namespace publica_ws
 
         private EnviarLoteRpsResposta RecepcionarLoteRps(tcLoteRps loteRps)
         {
-            string chave = loteRps.Cnpj + "|" + loteRps.NumeroLote;
+            string chave = ChaveLote(loteRps.Cnpj, loteRps.NumeroLote);
             if (lotes.ContainsKey(chave))
-                return new EnviarLoteRpsResposta { Items = new object[] { Mensagens("E02", "Lote " + loteRps.NumeroLote + " já enviado pelo prestador") }, ItemsElementName = new[] { ItemsChoiceType3.ListaMensagemRetorno } };
+                return LoteRecusado(Mensagens("E02", "Lote " + loteRps.NumeroLote + " já enviado pelo prestador"));
 
             // A lot with an RPS already issued is processed with errors and issues no NFS-e.
             Lote lote = new Lote { NumeroLote = loteRps.NumeroLote };
@@ -171,7 +171,7 @@ namespace publica_ws
         private ConsultarSituacaoLoteRpsResposta ConsultarSituacaoLoteRps(ConsultarSituacaoLoteRpsEnvio envio)
         {
             Lote lote;
-            if (!lotes.TryGetValue((string)envio.Prestador.Item + "|" + envio.Protocolo, out lote))
+            if (!lotes.TryGetValue(ChaveLote((string)envio.Prestador.Item, envio.Protocolo), out lote))
                 return new ConsultarSituacaoLoteRpsResposta { ListaMensagemRetorno = Mensagens("E04", "Protocolo " + envio.Protocolo + " não encontrado") };
             return new ConsultarSituacaoLoteRpsResposta { NumeroLote = lote.NumeroLote, Situacao = lote.Erros.Count > 0 ? "3" : "4" };
         }
@@ -179,7 +179,7 @@ namespace publica_ws
         private object ConsultarLoteRps(ConsultarLoteRpsEnvio envio)
         {
             Lote lote;
-            if (!lotes.TryGetValue((string)envio.Prestador.Item + "|" + envio.Protocolo, out lote))
+            if (!lotes.TryGetValue(ChaveLote((string)envio.Prestador.Item, envio.Protocolo), out lote))
                 return Mensagens("E04", "Protocolo " + envio.Protocolo + " não encontrado");
             if (lote.Erros.Count > 0)
                 return new ListaMensagemRetorno { MensagemRetorno = lote.Erros.ToArray() };
@@ -249,6 +249,16 @@ namespace publica_ws
         private Nota BuscaNota(string cnpj, tcIdentificacaoRps rps)
         {
             return notas.FirstOrDefault(n => n.Cnpj == cnpj && n.Rps == ChaveRps(rps));
+        }
+
+        private static string ChaveLote(string cnpj, string protocolo)
+        {
+            return cnpj + "|" + protocolo;
+        }
+
+        private static EnviarLoteRpsResposta LoteRecusado(ListaMensagemRetorno erro)
+        {
+            return new EnviarLoteRpsResposta { Items = new object[] { erro }, ItemsElementName = new[] { ItemsChoiceType3.ListaMensagemRetorno } };
         }
 
         private static string ChaveRps(tcIdentificacaoRps rps)
