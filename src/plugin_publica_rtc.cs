@@ -1189,15 +1189,16 @@ namespace plugins
                             {
                                 // The IBS presumed-credit rate is the credit divided by the
                                 // service base, rounded to 2 places. Example: 30 / 1000 = 0.03.
-                                // Without a base, no gIBSCredPres group is written.
-                                calc = Math.Round(declOrig.IBSCBS.valores.trib.total.IBSCBSTot.gIBS.vCredPres.Value / declOrig.Servico.IBSCBS.gIBSCBS.vBC.Value, 2);
+                                // Without a base, no gIBSCredPres group is written; a zero base
+                                // leaves the rate at 0 instead of dividing.
+                                calc = declOrig.Servico.IBSCBS.gIBSCBS.vBC.Value == 0 ? 0.0M : Math.Round(declOrig.IBSCBS.valores.trib.total.IBSCBSTot.gIBS.vCredPres.Value / declOrig.Servico.IBSCBS.gIBSCBS.vBC.Value, 2);
                             }                            
 
                             if (calc != null)
                             {
                                 rpsDest.IBSCBS.totCIBS.gIBS.gIBSCredPres = new nfse_publica_rtc.tcRTCTotalIBSCredPres
                                 {
-                                    pCredPresIBS = calc.Value.ToString(),
+                                    pCredPresIBS = calc.Value.ToString().Replace(",", "."),
                                     vCredPresIBS = declOrig.IBSCBS.valores.trib.total.IBSCBSTot.gIBS.vCredPres.Value,
                                 };
                             }                           
@@ -1221,7 +1222,7 @@ namespace plugins
 
                             rpsDest.IBSCBS.totCIBS.gCBS.gCBSCredPres = new nfse_publica_rtc.tcRTCTotalCBSCredPres
                             {
-                                pCredPresCBS = calc.ToString(),
+                                pCredPresCBS = calc.ToString().Replace(",", "."),
                                 vCredPresCBS = declOrig.IBSCBS.valores.trib.total.IBSCBSTot.gCBS.vCredPres.Value,
                             };
                         }
@@ -1385,8 +1386,8 @@ namespace plugins
         }
 
         /// <summary>
-        /// Maps one returned NFS-e into the generic schema. Any exception is logged and swallowed,
-        /// so 'dest' can be left partly filled with no error reaching the caller.
+        /// Maps one returned NFS-e into the generic schema. Any exception is logged and thrown on
+        /// to the caller.
         /// </summary>
         private void ConverteNfse(nfse_publica_rtc.tcCompNfse orig, nfsetipos.tcCompNfse dest, string cnpj)
         {
@@ -1440,8 +1441,8 @@ namespace plugins
                     if (orig.Nfse.InfNfse.IntermediarioServico.Item != null)
                     {
                         dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Intermediario.IdentificacaoIntermediario.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                        dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName = ((nfsetipos.tcCpfCnpj)orig.Nfse.InfNfse.IntermediarioServico.Item).ItemElementName;
-                        dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Intermediario.IdentificacaoIntermediario.CpfCnpj = (nfsetipos.tcCpfCnpj)orig.Nfse.InfNfse.IntermediarioServico.Item;
+                        dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.CNPJ;
+                        dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item = (string)orig.Nfse.InfNfse.IntermediarioServico.Item;
                     }
 
                     dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Intermediario.IdentificacaoIntermediario.InscricaoMunicipal = orig.Nfse.InfNfse.IntermediarioServico.InscricaoMunicipal;
@@ -1588,6 +1589,7 @@ namespace plugins
             catch(Exception e)
             {
                 Log.WriteLine("Nota com erro 2: catch: " + e.Message);
+                throw;
             }
         }
 

@@ -1,6 +1,7 @@
 namespace tests
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
@@ -274,17 +275,21 @@ namespace tests
             {
                 vBCIBSCBS = 1000,
                 gIBS = new tcRTCTotalIBS { vIBS = 1.1m, vCredPres = 30, gIBSMun = new tcRTCTotalIBSMun { vIBSMun = 0.4m }, gIBSUF = new tcRTCTotalIBSUF { vIBSUF = 0.7m } },
-                gCBS = new tcRTCTotalCBS { vCBS = 8.1m, vDif = 0 }
+                gCBS = new tcRTCTotalCBS { vCBS = 8.1m, vDif = 0, vCredPres = 20 }
             } } } } };
 
-            nfse_publica_rtc.tcRTCIBSCBS ibscbs = Converte(envio).IBSCBS;
+            // A host with a comma-decimal culture still gets dots in every rate.
+            CultureInfo cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+            nfse_publica_rtc.tcRTCIBSCBS ibscbs;
+            try { ibscbs = Converte(envio).IBSCBS; } finally { CultureInfo.CurrentCulture = cultura; }
             Assert.Equal(4209102, ibscbs.cLocalidadeIncid);
             Assert.Equal(new[] { "0.9", "10", "0.81" }, new[] { ibscbs.valores.fed.pCBS, ibscbs.valores.fed.pRedAliqCBS, ibscbs.valores.fed.pAliqEfetCBS });
             Assert.Equal(new[] { "0.05", "20", "0.04" }, new[] { ibscbs.valores.mun.pIBSMun, ibscbs.valores.mun.pRedAliqMun, ibscbs.valores.mun.pAliqEfetMun });
             Assert.Equal(new[] { "0.1", "30", "0.07" }, new[] { ibscbs.valores.uf.pIBSUF, ibscbs.valores.uf.pRedAliqUF, ibscbs.valores.uf.pAliqEfetUF });
             Assert.Equal(0.4m, ibscbs.totCIBS.gIBS.gIBSMunTot.vIBSMun);
             Assert.Equal(0.7m, ibscbs.totCIBS.gIBS.gIBSUFTot.vIBSUF);
-            Assert.Equal("0.03", ibscbs.totCIBS.gIBS.gIBSCredPres.pCredPresIBS);
+            Assert.Equal(new[] { "0.03", "0.02" }, new[] { ibscbs.totCIBS.gIBS.gIBSCredPres.pCredPresIBS, ibscbs.totCIBS.gCBS.gCBSCredPres.pCredPresCBS });
             Assert.Equal(8.1m, ibscbs.totCIBS.gCBS.vCBS);
             Assert.Equal(1000, ibscbs.totCIBS.vTotNF);
         }
