@@ -1418,7 +1418,7 @@ namespace plugins
                 // Convert.ToDateTime parses with the current culture.
                 dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Competencia = Convert.ToDateTime(orig.Nfse.InfNfse.Competencia);
                 // The reply carries no cultural-incentive value, so 2 is always written.
-                dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.IncentivoFiscal = (sbyte)2;
+                dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.IncentivoFiscal = 2;
 
                 // The RPS block is written only when number, series, a positive type and the RPS
                 // issue date are all present.
@@ -1429,7 +1429,7 @@ namespace plugins
                     dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps = new nfsetipos.tcIdentificacaoRps();
                     dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = orig.Nfse.InfNfse.IdentificacaoRps.Numero;
                     dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = orig.Nfse.InfNfse.IdentificacaoRps.Serie;
-                    dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = Convert.ToSByte(orig.Nfse.InfNfse.IdentificacaoRps.Tipo);
+                    dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = orig.Nfse.InfNfse.IdentificacaoRps.Tipo;
                     dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.DataEmissao = orig.Nfse.InfNfse.DataEmissaoRps;
                 }
 
@@ -1499,7 +1499,7 @@ namespace plugins
                     dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Discriminacao = orig.Nfse.InfNfse.Servico.Discriminacao;
                     dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.ItemListaServico = orig.Nfse.InfNfse.Servico.ItemListaServico;
                     // Exigibility is not read from the reply; 1 is always written.
-                    dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = (sbyte)1;
+                    dest.Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.ExigibilidadeISS = 1;
 
                     if (orig.Nfse.InfNfse.Servico.Valores != null)
                     {
@@ -1753,7 +1753,7 @@ namespace plugins
                     }
                 }
             }
-            return numeroNotaPrefeitura.Equals("s") ? true : false;
+            return numeroNotaPrefeitura.Equals("s");
         }
 
         /// <summary>
