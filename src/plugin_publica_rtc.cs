@@ -900,10 +900,8 @@ namespace plugins
 
             nfsetipos.tcDadosServico servOrig = declOrig.Servico;
 
-            string tabGerada = "";
-
             //verifica se a tabela gerada esta no arquivo de configuração
-            tabGerada = Funcoes.FunGenericas.BuscaComplementosConfigurador(complemento.DadosPrestador.IdentificacaoPrestador.CpfCnpj.Item, "TabelaNaturezaOperacao").Trim();
+            string tabGerada = Funcoes.FunGenericas.BuscaComplementosConfigurador(complemento.DadosPrestador.IdentificacaoPrestador.CpfCnpj.Item, "TabelaNaturezaOperacao").Trim();
             // An empty configuration value defaults to table 1.
             if (tabGerada == null || tabGerada == "")
             {
@@ -1076,8 +1074,6 @@ namespace plugins
 
             //prestador
             rpsDest.Prestador = new nfse_publica_rtc.tcIdentificacaoPrestador();
-            nfse_publica_rtc.tcIdentificacaoPrestador prestDest = rpsDest.Prestador;
-            nfsetipos.tcIdentificacaoPrestador prestOrig = declOrig.Prestador;
 
             // Only the document number and municipal registration are sent for the provider.
             rpsDest.Prestador.Item = declOrig.Prestador.CpfCnpj.Item;
@@ -1356,8 +1352,7 @@ namespace plugins
             {
                 enviarLoteRpsEnvio.LoteRps.ListaRps[i] = new nfse_publica_rtc.tcRps();
                 enviarLoteRpsEnvio.LoteRps.ListaRps[i].InfRps = new nfse_publica_rtc.tcInfRps();
-                nfse_publica_rtc.tcInfRps infDEst = enviarLoteRpsEnvio.LoteRps.ListaRps[i].InfRps;
-                ConverteRps(orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico, infDEst, orig);
+                ConverteRps(orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico, enviarLoteRpsEnvio.LoteRps.ListaRps[i].InfRps, orig);
             }
             return enviarLoteRpsEnvio;
         }
@@ -1367,9 +1362,8 @@ namespace plugins
             nfse_publica_rtc.GerarNfseEnvio gerarNfseEnvio = new nfse_publica_rtc.GerarNfseEnvio();
             gerarNfseEnvio.Rps = new nfse_publica_rtc.tcRps();
             gerarNfseEnvio.Rps.InfRps = new nfse_publica_rtc.tcInfRps();
-            nfse_publica_rtc.tcInfRps infDEst = gerarNfseEnvio.Rps.InfRps;
             // GerarNfse sends only the first RPS of the lot.
-            ConverteRps(orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico, infDEst, orig);
+            ConverteRps(orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico, gerarNfseEnvio.Rps.InfRps, orig);
             return gerarNfseEnvio;
         }
 
@@ -1595,8 +1589,6 @@ namespace plugins
 
         public nfse_publica_rtc.CancelarNfseEnvio ConverteCancelarNfseEnvio(nfsetipos.CancelarNfseEnvio orig)
         {
-            string nNfse = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
-
             nfse_publica_rtc.CancelarNfseEnvio cancelarNfseEnvio = new nfse_publica_rtc.CancelarNfseEnvio();
             cancelarNfseEnvio.Pedido = new nfse_publica_rtc.tcPedidoCancelamento();
             cancelarNfseEnvio.Pedido.InfPedidoCancelamento = new nfse_publica_rtc.tcInfPedidoCancelamento();
@@ -1604,7 +1596,7 @@ namespace plugins
             cancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfse_publica_rtc.tcIdentificacaoNfse();
             cancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Cnpj = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             cancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
-            cancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = nNfse;
+            cancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             cancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
             // The cancellation code and reason are fixed and do not come from the request.
             cancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento = "C001";
