@@ -334,12 +334,12 @@ namespace plugins
                 int fim = respSituacao.IndexOf("</Situacao>");
                 status = respSituacao.Substring(idx, fim - idx);
                 Log.WriteLine("Situacao: " + status);
-                // status lote: 0-Não recebido; 1-Não processado; 2-Processado com erro; 3-Processado com sucesso;
+                // status lote: 1-Não recebido; 2-Não processado; 3-Processado com erro; 4-Processado com sucesso;
                 if (status.Equals("1") || status.Equals("2"))
                     consulta = false;
             }
 
-            nfsetipos.ConsultarLoteRpsResposta erl = new nfsetipos.ConsultarLoteRpsResposta();
+            nfsetipos.ConsultarLoteRpsResposta newResp = new nfsetipos.ConsultarLoteRpsResposta();
             // For status 1 or 2 the full query is skipped and a synthetic "E99 / Situacao 2"
             // answer is built instead.
             if (consulta)
@@ -397,13 +397,13 @@ namespace plugins
                 //converter a reposta
                 if (resp.Item.GetType() == typeof(nfse_publica_rtc.ListaMensagemRetorno))
                 {
-                    erl.Situacao = 3; //NAO PODE SER ZERO
-                    erl.Item = new nfsetipos.ListaMensagemRetorno();
-                    ConverteListaMensagemRetorno((nfse_publica_rtc.ListaMensagemRetorno)resp.Item, (nfsetipos.ListaMensagemRetorno)(erl.Item));
+                    newResp.Situacao = 3; //NAO PODE SER ZERO
+                    newResp.Item = new nfsetipos.ListaMensagemRetorno();
+                    ConverteListaMensagemRetorno((nfse_publica_rtc.ListaMensagemRetorno)resp.Item, (nfsetipos.ListaMensagemRetorno)(newResp.Item));
                 }
                 else if (resp.Item.GetType() == typeof(nfse_publica_rtc.tcCompNfse) || resp.Item.GetType() == typeof(nfse_publica_rtc.ConsultarLoteRpsRespostaListaNfse))
                 {
-                    erl.Situacao = 4; //TEM RETORNO
+                    newResp.Situacao = 4; //TEM RETORNO
                     nfse_publica_rtc.ConsultarLoteRpsRespostaListaNfse cNfse = (nfse_publica_rtc.ConsultarLoteRpsRespostaListaNfse)resp.Item;
                     nfsetipos.ConsultarLoteRpsRespostaListaNfse cNfseTemp = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
                     cNfseTemp.CompNfse = new nfsetipos.tcCompNfse[cNfse.CompNfse.Length];
@@ -412,7 +412,7 @@ namespace plugins
                         cNfseTemp.CompNfse[i] = new nfsetipos.tcCompNfse();
                         ConverteNfse(cNfse.CompNfse[i], cNfseTemp.CompNfse[i], envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item);
                     }
-                    erl.Item = cNfseTemp;
+                    newResp.Item = cNfseTemp;
                 }
                 else
                 {
@@ -421,25 +421,25 @@ namespace plugins
                     lista.MensagemRetorno[0] = new nfsetipos.tcMensagemRetorno();
                     lista.MensagemRetorno[0].Codigo = "E99";
                     lista.MensagemRetorno[0].Mensagem = "O lote ainda não foi processado";
-                    erl.Item = lista;
-                    erl.Situacao = 2; //PROCESSANDO
+                    newResp.Item = lista;
+                    newResp.Situacao = 2; //PROCESSANDO
                 }
             }
             else
             {
-                erl.Situacao = 2; //PROCESSANDO
+                newResp.Situacao = 2; //PROCESSANDO
                 nfsetipos.ListaMensagemRetorno lista = new nfsetipos.ListaMensagemRetorno();
                 lista.MensagemRetorno = new nfsetipos.tcMensagemRetorno[1];
                 lista.MensagemRetorno[0] = new nfsetipos.tcMensagemRetorno();
                 lista.MensagemRetorno[0].Codigo = "E99";
                 lista.MensagemRetorno[0].Mensagem = "O lote ainda não foi processado";
-                erl.Item = lista;
+                newResp.Item = lista;
             }
 
             //serializar a reposta
             stream = new MemoryStream(512000);
             serializer = new XmlSerializer(typeof(nfsetipos.ConsultarLoteRpsResposta));
-            serializer.Serialize(stream, erl);
+            serializer.Serialize(stream, newResp);
 
             stream.Seek(0, SeekOrigin.Begin);
             bytes = new byte[stream.Length];
@@ -1672,18 +1672,18 @@ namespace plugins
         {
             string nNfse = orig.Faixa.NumeroNfseInicial;
 
-            nfse_publica_rtc.ConsultarNfseFaixaEnvio consultarNfseRpsEnvio = new nfse_publica_rtc.ConsultarNfseFaixaEnvio();
-            consultarNfseRpsEnvio.Faixa = new nfse_publica_rtc.ConsultarNfseFaixaEnvioFaixa();
-            consultarNfseRpsEnvio.Faixa.NumeroNfseInicial = nNfse;
+            nfse_publica_rtc.ConsultarNfseFaixaEnvio consultarNfseFaixaEnvio = new nfse_publica_rtc.ConsultarNfseFaixaEnvio();
+            consultarNfseFaixaEnvio.Faixa = new nfse_publica_rtc.ConsultarNfseFaixaEnvioFaixa();
+            consultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = nNfse;
             // Both ends of the range are the initial number, so a single note is requested.
-            consultarNfseRpsEnvio.Faixa.NumeroNfseFinal = nNfse;
+            consultarNfseFaixaEnvio.Faixa.NumeroNfseFinal = nNfse;
 
-            consultarNfseRpsEnvio.Prestador = new nfse_publica_rtc.tcIdentificacaoPrestador();
-            consultarNfseRpsEnvio.Prestador.id = orig.Prestador.CpfCnpj.Item;
-            consultarNfseRpsEnvio.Prestador.Item = orig.Prestador.CpfCnpj.Item;
-            consultarNfseRpsEnvio.Prestador.InscricaoMunicipal = orig.Prestador.InscricaoMunicipal;
+            consultarNfseFaixaEnvio.Prestador = new nfse_publica_rtc.tcIdentificacaoPrestador();
+            consultarNfseFaixaEnvio.Prestador.id = orig.Prestador.CpfCnpj.Item;
+            consultarNfseFaixaEnvio.Prestador.Item = orig.Prestador.CpfCnpj.Item;
+            consultarNfseFaixaEnvio.Prestador.InscricaoMunicipal = orig.Prestador.InscricaoMunicipal;
 
-            return consultarNfseRpsEnvio;
+            return consultarNfseFaixaEnvio;
         }
 
 
@@ -1695,7 +1695,7 @@ namespace plugins
         /// </summary>
         public static string retornaNumeroNfse(string numeroNfse)
         {
-            int numNota2 = 0;
+            int numNota = 0;
             if (numeroNfse.Trim().Length > 11)
             {
                 numeroNfse = long.Parse(numeroNfse.Substring(4)).ToString();
@@ -1705,15 +1705,15 @@ namespace plugins
             {
                 try
                 {
-                    numNota2 = int.Parse(numeroNfse);
+                    numNota = int.Parse(numeroNfse);
                 }
                 catch
                 {
-                    numNota2 = int.Parse(numeroNfse.Substring(1));
+                    numNota = int.Parse(numeroNfse.Substring(1));
                 }
             }
 
-            return numNota2.ToString();
+            return numNota.ToString();
         }
 
         /// <summary>
